@@ -1,0 +1,13 @@
+namespace Welsavio.Core;
+
+public enum DeepLinkKind
+{
+    /// <summary>
+    /// None is the default kind.
+    /// </summary>
+    None,
+    AuthCallback,
+    OAuthReturn,
+    Open,
+    Other,
+}

@@ -1,0 +1,10 @@
+namespace Welsavio.Core.Pet;
+
+public enum PetComposerPlacement
+{
+    /// <summary>
+    /// Below is the default placement.
+    /// </summary>
+    Below,
+    Above,
+}

@@ -1,0 +1,10 @@
+namespace Welsavio.Core;
+
+public enum ShellSurface
+{
+    /// <summary>
+    /// Home is the default surface.
+    /// </summary>
+    Home,
+    Onboarding,
+}
