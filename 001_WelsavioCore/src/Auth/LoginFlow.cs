@@ -119,7 +119,7 @@ public sealed class LoginFlow
             // returns to the start instead of reporting a plain exchange error.
             bool backToStart =
                 ex.Code is "auth.desktop_code_mismatch" or "auth.desktop_code_reused";
-            Fail(backToStart ? LoginError.BackToStart : LoginError.Exchange);
+            Fail(backToStart ? LoginError.LinkExpired : LoginError.ExchangeFailed);
         }
 
         return true;

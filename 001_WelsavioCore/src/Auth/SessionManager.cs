@@ -260,9 +260,9 @@ public sealed class SessionManager
         {
             MeSnapshot me = await _client.FetchMeAsync(access, ct).ConfigureAwait(false);
             UserEmail = me.User.Email;
-            // Onboarding completion decides between Authenticated and NeedsOnboarding on every
+            // Onboarding completion decides between SignedIn and NeedsOnboarding on every
             // resolve.
-            SetState(me.Onboarding.IsCompleted ? AuthState.Authenticated : AuthState.NeedsOnboarding);
+            SetState(me.Onboarding.IsCompleted ? AuthState.SignedIn : AuthState.NeedsOnboarding);
         }
         catch (AuthException ex)
         {

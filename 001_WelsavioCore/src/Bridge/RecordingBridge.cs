@@ -104,12 +104,12 @@ public static class RecordingBridge
 
     /// JS-observable `welsavio-native-state` envelope.
     public static string StateMessage(RecordingSnapshot snapshot) =>
-        JsonSerializer.Serialize(new { @event = "welsavio-native-state", detail = snapshot }, Json);
+        JsonSerializer.Serialize(new { type = BridgeShim.StateType, state = snapshot }, Json);
 
     /// JS-observable `welsavio-native-input-level` envelope.
     public static string InputLevelMessage(double level) =>
         JsonSerializer.Serialize(
-            new { @event = "welsavio-native-input-level", detail = Math.Round(Math.Clamp(level, 0, 1), 3) },
+            new { type = BridgeShim.InputLevelType, level = Math.Round(Math.Clamp(level, 0, 1), 3) },
             Json);
 
     /// <summary>
@@ -157,5 +157,5 @@ public static class RecordingBridge
     /// reused.
     /// </summary>
     public static string AudioDevicesChangedMessage { get; } =
-        JsonSerializer.Serialize(new { @event = "welsavio-native-audio-devices" }, Json);
+        JsonSerializer.Serialize(new { type = BridgeShim.AudioDevicesChangedType }, Json);
 }

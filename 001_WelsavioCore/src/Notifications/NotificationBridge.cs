@@ -71,7 +71,7 @@ public static class NotificationBridge
     /// the given path.
     /// </summary>
     public static string OpenMessage(string path) => JsonSerializer.Serialize(
-        new { kind = "welsavio-native-open", path },
+        new { type = BridgeShim.OpenType, path },
         RecordingBridge.Json);
 
     private static bool TryBool(JsonElement obj, string name, out bool value)

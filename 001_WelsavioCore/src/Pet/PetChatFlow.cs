@@ -171,7 +171,7 @@ public sealed class PetChatFlow
         Update(
             clientId,
             _text.StillWorking,
-            PetChatCardStatus.StillWorking,
+            PetChatCardStatus.Stalled,
             flight.Conversation is { } conversation ? new Target.Thread(conversation) : new Target.Nothing());
     }
 

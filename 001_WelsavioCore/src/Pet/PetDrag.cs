@@ -13,7 +13,7 @@ public sealed class PetDrag(
     double mouseY,
     double originX,
     double originY,
-    double threshold = DefaultThreshold)
+    double threshold = PetDrag.DefaultThreshold)
 {
     /// <summary>Cursor movement needed before the drag counts as moving.</summary>
     public const double DefaultThreshold = 4;

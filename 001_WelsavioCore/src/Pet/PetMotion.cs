@@ -35,7 +35,7 @@ public sealed class PetMotion
 
     public bool ReduceMotion { get; set; }
     public PetState Playing { get; private set; }
-    private PetActivity _activity = PetActivity.Idle;
+    private PetActivity _activity = PetActivity.None;
     public PetActivity Activity => _activity;
     private PetState? _reaction;
     private bool _hovering;

@@ -7,11 +7,9 @@ using System.Text.Json.Serialization;
 namespace Welsavio.Core.Recording;
 
 /// <summary>
-/// One bucket's progress inside handoff.json. The "put phase" has two granularities
-/// because they keep two different promises: <see cref="PutDone"/> is "the whole body
-/// went out with a 2xx" and it alone gates the confirm; <see cref="UploadEngine.PutState"/>
-/// is the byte cursor INSIDE a leg that is still mid-flight, and it only ever moves
-/// forward. Folding them into one number would let a half-written multipart be confirmed.
+/// One bucket's progress inside handoff.json. A leg's body goes out whole in one request,
+/// so <see cref="PutDone"/> ("the whole body went out with a 2xx") is the only put progress,
+/// and it alone gates the confirm: a half-written body is never confirmed.
 /// </summary>
 public sealed class UploadLegState
 {
