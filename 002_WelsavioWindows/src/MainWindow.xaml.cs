@@ -89,7 +89,7 @@ public partial class MainWindow : Window
         Log.Info($"auth state: {state}");
         switch (state)
         {
-            case AuthState.Unknown:
+            case AuthState.Loading:
                 ShowOnly(loading: true);
                 break;
 
@@ -102,15 +102,15 @@ public partial class MainWindow : Window
                 break;
 
             case AuthState.SignedIn:
-            case AuthState.ServerUnreachable:
+            case AuthState.NeedsOnboarding:
                 // Loading stays up until FirstPaint, so a start failure caught below leaves the
                 // user on the loading text rather than on a blank page.
                 ShowOnly(loading: true);
                 try
                 {
-                    // ServerUnreachable loads a separate surface instead of the web app, so a
-                    // signed-in user still gets a page when the server cannot be reached.
-                    await _web.StartAsync(state == AuthState.ServerUnreachable ? ShellSurface.Unreachable : ShellSurface.WebApp);
+                    // NeedsOnboarding loads the onboarding surface instead of the web app, so a
+                    // user who still needs onboarding finishes it before reaching home.
+                    await _web.StartAsync(state == AuthState.NeedsOnboarding ? ShellSurface.Onboarding : ShellSurface.Home);
                 }
                 catch (Exception ex) when (ex is InvalidOperationException or System.Runtime.InteropServices.COMException)
                 {
@@ -164,7 +164,7 @@ public partial class MainWindow : Window
         Log.Info($"activated by welsavio link: {kind}");   // kind only -- the URL carries login and share values
         switch (kind)
         {
-            case DeepLinkKind.LoginCallback:
+            case DeepLinkKind.AuthCallback:
                 // This is fire-and-forget: failures are caught inside, and their result shows up
                 // through Login.Changed and RenderSignIn.
                 _ = FinishSignInAsync(url);

@@ -184,9 +184,9 @@ internal static class Strings
     /// <summary>The one place a LoginError becomes words.</summary>
     public static string For(LoginError error) => error switch
     {
-        LoginError.HandshakeInvalid => Zh ? "登录返回的信息不完整，请重试。" : "Sign-in returned an invalid response. Please try again.",
-        LoginError.VerificationFailed => Zh ? "这次登录没能通过校验，请重试。" : "Sign-in could not be verified. Please try again.",
-        LoginError.Expired => Zh ? "这个登录链接已经失效，请重新登录。" : "That sign-in link expired. Please try again.",
+        LoginError.InvalidResponse => Zh ? "登录返回的信息不完整，请重试。" : "Sign-in returned an invalid response. Please try again.",
+        LoginError.StateMismatch => Zh ? "这次登录没能通过校验，请重试。" : "Sign-in could not be verified. Please try again.",
+        LoginError.LinkExpired => Zh ? "这个登录链接已经失效，请重新登录。" : "That sign-in link expired. Please try again.",
         LoginError.ExchangeFailed => Zh ? "登录没能完成，请重试。" : "Couldn't finish signing in. Please try again.",
         _ => "",
     };

@@ -150,7 +150,7 @@ public sealed class AuthTests
 
         var release = new TaskCompletionSource();
         _api.Hold = release.Task;
-        _api.Answer = path => Json(Tokens("r2"));
+        _api.Answer = _ => Json(Tokens("r2"));
         Task<string?> first = _session.ValidAccessTokenAsync();
         Task<string?> second = _session.ValidAccessTokenAsync();
         release.SetResult();

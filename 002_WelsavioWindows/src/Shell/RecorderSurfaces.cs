@@ -84,7 +84,7 @@ sealed class RecorderSurfaces : IDisposable
             services.Api,
             services.Env,
             accessToken: async cancellationToken =>
-                _session.State == AuthState.Unauthenticated
+                _session.State == AuthState.SignedOut
                     ? null
                     : await _session.ValidAccessTokenAsync(cancellationToken));
 
@@ -279,7 +279,7 @@ sealed class RecorderSurfaces : IDisposable
             return;
         }
 
-        if (state == AuthState.Authenticated)
+        if (state == AuthState.SignedIn)
         {
             StartWatching();
         }
@@ -291,7 +291,7 @@ sealed class RecorderSurfaces : IDisposable
 
     private void StartWatching()
     {
-        // Repeated Authenticated notifications must not restart the timers or re-log.
+        // Repeated SignedIn notifications must not restart the timers or re-log.
         if (_watching)
         {
             return;
@@ -424,7 +424,7 @@ sealed class RecorderSurfaces : IDisposable
         if (_pet.IsShowing)
         {
             _detectedToast.Retract();
-            _pet.ShowBubble(DetectedBubbleId, Core.Pet.PetState.Think, new PetBubbleMessage(
+            _pet.ShowBubble(DetectedBubbleId, Core.Pet.PetState.Working, new PetBubbleMessage(
                 title: $"{Strings.MeetingDetected} · {pending.DisplayName}",
                 detail: Strings.MeetingTakeNotes,
                 action: new PetBubbleAction(Strings.RecordAction, PetBubbleGlyph.Record, RecordFromPrompt),
@@ -449,7 +449,7 @@ sealed class RecorderSurfaces : IDisposable
                 _detectedShownAt);
 
             // Shifted one slot when the reminder toast is up, so the two do not overlap.
-            _detectedToast.Present(content, _main, avoidAbove: _reminderToast.IsVisible ? 1 : 0);
+            _detectedToast.Present(content, _main, slot: _reminderToast.IsVisible ? 1 : 0);
         }
     }
 
@@ -500,7 +500,7 @@ sealed class RecorderSurfaces : IDisposable
         if (_pet.IsShowing)
         {
             _reminderToast.Retract();
-            _pet.ShowBubble(ReminderBubbleId, Core.Pet.PetState.Celebrate, new PetBubbleMessage(
+            _pet.ShowBubble(ReminderBubbleId, Core.Pet.PetState.Jumping, new PetBubbleMessage(
                 title: detail,
                 detail: title,
                 action: pending.JoinUrl is null
@@ -516,16 +516,16 @@ sealed class RecorderSurfaces : IDisposable
             _pet.DismissBubble(ReminderBubbleId);
 
             var content = new ToastContent(
-                icon: null,
-                glyph: "\uE714",   // Bell.
-                title: title,
-                detail: time.Length > 0 ? time : prefix,
-                actionLabel: Strings.JoinAction,
-                trailingImage: null,
-                trailingGlyph: "\uE714",
-                lifetime: PromptTiming.ReminderLifetime,
-                shownAt: _reminderShownAt,
-                progressEnds: progressEnd);
+                Icon: null,
+                Glyph: "\uE714",   // Bell.
+                Title: title,
+                Subtitle: time.Length > 0 ? time : prefix,
+                ActionLabel: Strings.JoinAction,
+                ActionIcon: null,
+                ActionGlyph: "\uE714",
+                Lifetime: PromptTiming.ReminderLifetime,
+                ShownAt: _reminderShownAt,
+                ProgressEndsAt: progressEnd);
 
             _reminderToast.Present(content, _main);
         }

@@ -144,13 +144,13 @@ internal sealed partial class ScreenshotOverlay : Window {
         _dim.Data = dim;
 
         _frame.Visibility = Visibility.Visible;
-        _frame.Stroke = _selection.Style == SelectionStyle.Ai ? Brushes.White : Blue;
+        _frame.Stroke = _selection.Style == SelectionStyle.Hover ? Brushes.White : Blue;
         Canvas.SetLeft(_frame, local.X);
         Canvas.SetTop(_frame, local.Y);
         _frame.Width = local.Width;
         _frame.Height = local.Height;
 
-        if (_selection.Style == SelectionStyle.Crop) {
+        if (_selection.Style == SelectionStyle.Selected) {
             var handles = new GeometryGroup();
             foreach (var x in new[] { local.Left, local.Left + local.Width / 2, local.Right })
             foreach (var y in new[] { local.Top, local.Top + local.Height / 2, local.Bottom }) {
@@ -195,12 +195,12 @@ internal sealed partial class ScreenshotOverlay : Window {
 
     private void UpdateCursor(PxPoint p) {
         Cursor = _selection.CursorAt(p, ToolbarBounds()) switch {
-            SelectionCursor.Default => Cursors.Arrow,
+            SelectionCursor.Arrow => Cursors.Arrow,
             SelectionCursor.Move => Cursors.SizeAll,
-            SelectionCursor.SizeWE => Cursors.SizeWE,
-            SelectionCursor.SizeNS => Cursors.SizeNS,
-            SelectionCursor.SizeNwSe => Cursors.SizeNWSE,
-            SelectionCursor.SizeNeSw => Cursors.SizeNESW,
+            SelectionCursor.ResizeWestEast => Cursors.SizeWE,
+            SelectionCursor.ResizeNorthSouth => Cursors.SizeNS,
+            SelectionCursor.ResizeNorthWestSouthEast => Cursors.SizeNWSE,
+            SelectionCursor.ResizeNorthEastSouthWest => Cursors.SizeNESW,
             _ => Cursors.Cross,
         };
     }

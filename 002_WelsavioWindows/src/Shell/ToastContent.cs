@@ -8,5 +8,5 @@ namespace Welsavio.Windows.Shell;
 /// </summary>
 internal sealed record ToastContent(
     ImageSource? Icon, string Glyph, string Title, string Subtitle,
-    string? ActionLabel, ImageSource? ActionIcon, string ActionGlyph,
+    string? ActionLabel, ImageSource? ActionIcon, string? ActionGlyph,
     TimeSpan Lifetime, DateTimeOffset ShownAt, DateTimeOffset? ProgressEndsAt = null);

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using Welsavio.Core.Meetings;
-using Welsavio.Windows.Meetings;
 
 namespace Welsavio.Windows.Shell;
 
@@ -171,7 +170,7 @@ internal sealed class ToastWindow : OverlayWindow
 
     /// <summary>Places the toast at the top right of the main window's work
     /// area; each slot sits one card lower.</summary>
-    public void Present(ToastContent content, Window main, int slot)
+    public void Present(ToastContent content, Window main, int slot = 0)
     {
         _icon.Source = content.Icon;
         // Collapsing a null icon lets the glyph tile underneath show through.

@@ -302,12 +302,12 @@ internal sealed class WebShell
 
         switch (NavigationPolicy.Decide(destination, _services.Env.WebHost, _surface, _signOutHandled, _handoffStarted))
         {
-            case NavigationDecision.HandleCallback:
+            case NavigationDecision.AuthCallback:
                 e.Cancel = true;
                 _ = HandleCallbackAsync(destination);
                 break;
 
-            case NavigationDecision.HandleWebSignOut:
+            case NavigationDecision.SignOut:
                 e.Cancel = true;
                 SignOutFromWeb();
                 break;
@@ -317,7 +317,7 @@ internal sealed class WebShell
                 ExternalBrowser.Open(destination);
                 break;
 
-            case NavigationDecision.BeginHandoff:
+            case NavigationDecision.OnboardingComplete:
                 e.Cancel = true;
                 StartHandoff();
                 break;
@@ -336,11 +336,11 @@ internal sealed class WebShell
 
         switch (NavigationPolicy.Decide(destination, _services.Env.WebHost, _surface, _signOutHandled, _handoffStarted))
         {
-            case NavigationDecision.HandleWebSignOut:
+            case NavigationDecision.SignOut:
                 SignOutFromWeb();
                 break;
 
-            case NavigationDecision.BeginHandoff:
+            case NavigationDecision.OnboardingComplete:
                 StartHandoff();
                 break;
         }
@@ -424,7 +424,7 @@ internal sealed class WebShell
 
         if (!Uri.TryCreate(e.Uri, UriKind.Absolute, out var uri)) return;
 
-        if (DeepLink.Classify(uri) is not DeepLinkKind.Unhandled)
+        if (DeepLink.Classify(uri) is not DeepLinkKind.None)
         {
             _ = HandleCallbackAsync(uri);
             return;

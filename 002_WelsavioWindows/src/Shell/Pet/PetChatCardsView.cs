@@ -84,12 +84,12 @@ internal sealed class PetChatCardsView : StackPanel
         var text = new StackPanel { Margin = new System.Windows.Thickness(18, 10, 30, 10) };
         text.Children.Add(header);
         var detail = PetStyle.Lines(card.Detail, 13, System.Windows.FontWeights.Normal, PetStyle.Muted52,
-            card.Status == PetChatCardStatus.Succeeded ? 2 : 1, 18);
+            card.Status == PetChatCardStatus.Done ? 2 : 1, 18);
         detail.Margin = new System.Windows.Thickness(0, 2, 0, 0);
 
-        // The Running pulse only plays when the system's client-area animation setting is on. It
+        // The Thinking pulse only plays when the system's client-area animation setting is on. It
         // fades opacity from 1 to 0.45 over 0.9 s and back, a 1.8 s cycle repeated forever.
-        if (card.Status == PetChatCardStatus.Running && System.Windows.SystemParameters.ClientAreaAnimation)
+        if (card.Status == PetChatCardStatus.Thinking && System.Windows.SystemParameters.ClientAreaAnimation)
         {
             var breathe = new System.Windows.Media.Animation.DoubleAnimation(
                 1, 0.45, System.TimeSpan.FromSeconds(0.9))
@@ -128,9 +128,9 @@ internal sealed class PetChatCardsView : StackPanel
     /// The card's status icon. Colour is never the only carrier: each state also has a shape.
     private static System.Windows.FrameworkElement? StatusIcon(PetChatCardStatus status) => status switch
     {
-        PetChatCardStatus.Succeeded => Badge(PetStyle.DoneGreen, "\uE73E"),
+        PetChatCardStatus.Done => Badge(PetStyle.DoneGreen, "\uE73E"),
         PetChatCardStatus.Failed => BadgeText(PetStyle.FailedRed, "!"),
-        PetChatCardStatus.Waiting => new System.Windows.Controls.TextBlock
+        PetChatCardStatus.Stalled => new System.Windows.Controls.TextBlock
         {
             Text = "\uE823",
             FontFamily = OverlayWindow.IconFont,

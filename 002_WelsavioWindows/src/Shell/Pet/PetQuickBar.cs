@@ -7,7 +7,7 @@ using System.Windows.Shapes;
 
 using Welsavio.Core.Pet;
 
-using Strings = Welsavio.Core.Localization.Strings;
+using Strings = Welsavio.Windows.Strings;
 
 namespace Welsavio.Windows.Shell.Pet;
 

@@ -8,7 +8,7 @@ using System.Windows.Threading;
 
 using Welsavio.Core.Pet;
 
-using Strings = Welsavio.Core.Localization.Strings;
+using Strings = Welsavio.Windows.Strings;
 
 namespace Welsavio.Windows.Shell.Pet;
 
@@ -17,9 +17,9 @@ namespace Welsavio.Windows.Shell.Pet;
 internal sealed class PetRecordingBar : Border
 {
   /// <summary>
-  /// Polled on every frame: level, paused flag, and elapsed seconds.
+  /// Polled on every frame: elapsed seconds, paused flag, and level.
   /// </summary>
-  private readonly Func<(Double Level, Boolean Paused, Double Elapsed)> _status;
+  private readonly Func<(Double Elapsed, Boolean Paused, Double Level)> _status;
   private readonly TextBlock _clock;
   private readonly TextBlock _pauseGlyph;
   private readonly Border _pause;
@@ -28,7 +28,7 @@ internal sealed class PetRecordingBar : Border
   private readonly Rectangle[] _bars = new Rectangle[4];
 
   public PetRecordingBar(
-    Func<(Double Level, Boolean Paused, Double Elapsed)> status,
+    Func<(Double Elapsed, Boolean Paused, Double Level)> status,
     Action onTogglePause,
     Action onStop,
     Strings.PillText text)
@@ -110,7 +110,7 @@ internal sealed class PetRecordingBar : Border
 
   private void Animate()
   {
-    var (level, paused, elapsed) = _status();
+    var (elapsed, paused, level) = _status();
     _clock.Text = Clock(elapsed);
     _clock.Foreground = paused ? OverlayWindow.Secondary : OverlayWindow.Ink;
     _pauseGlyph.Text = paused ? "\uE768" : "\uE769";
