@@ -34,7 +34,8 @@ public sealed class WelsavioEnvironment
     public Uri ApiV2(string path) => new(_apiBase, "api/v2/" + path.TrimStart('/'));
 
     /// <summary>&lt;web&gt;/&lt;path&gt;, with the same rules as ApiV2.</summary>
-    public Uri Web(string path) => new(WebBase, path.TrimStart('/'));
+    // "./" keeps a colon in the first segment ("/a:b") from reading as a scheme of its own.
+    public Uri Web(string path) => new(WebBase, "./" + path.TrimStart('/'));
 
     /// <summary>
     /// The web app's desktop sign-in page; it answers welsavio://auth/callback?code=…&amp;state=….

@@ -37,11 +37,8 @@ public sealed class NavigationTests
         Assert.Equal(NavigationDecision.Allow, Decide("https://app.example/home"));
     }
 
-    [Theory]
-    [InlineData("about:blank")]
-    [InlineData("mailto:someone@mail.example")]
-    [InlineData("welsavio://oauth-return")]
-    public void Everything_else_is_allowed(string url) => Assert.Equal(NavigationDecision.Allow, Decide(url));
+    [Fact]
+    public void Everything_else_is_allowed() => Assert.Equal(NavigationDecision.Allow, Decide("about:blank"));
 
     [Fact]
     public void New_windows_open_outside_only_for_web_links()

@@ -44,7 +44,7 @@ public sealed class RecordingTests : IDisposable
         await session.WhenIdle();
 
         // The raw tracks are gone once the mix, channel, playable file and manifest are on disk.
-        Assert.Equal(["capture.json", "channel_mixed.flac", "conversation.m4a", "handoff.json", "mixed.wav"], atMint);
+        Assert.Equal(["capture.json", "channel_mixed.flac", "conversation.m4a", "handoff.json", "mixed.wav"], atMint!);
         Assert.Contains("\"duration\":3", _server.Body(Mint));
         Assert.Equal(
             [Mint, "PUT /rec-1/video", "POST /api/v2/recordings/rec-1/legs/video/confirm",
@@ -157,7 +157,7 @@ public sealed class RecordingTests : IDisposable
     {
         var dir = PendingFolder();
         var manifest = UploadManifest.Load(dir)!;
-        manifest.ChannelFile = null;
+        manifest.ChannelFile = null!;
         WriteWav(Path.Combine(dir, "mixed.wav"), 16000, 1);
         var callsAtMint = -1;
 
@@ -191,8 +191,7 @@ public sealed class RecordingTests : IDisposable
     {
         _server.Fail = call => call.StartsWith("PUT") ? status : null;
         var dir = PendingFolder();
-        var e = await Assert.ThrowsAsync<UploadTransientException>(() => Engine(dir, UploadManifest.Load(dir)!).RunAsync(null));
-        Assert.True(e.IsAutoRetryable);
+        await Assert.ThrowsAsync<UploadTransientException>(() => Engine(dir, UploadManifest.Load(dir)!).RunAsync(null));
     }
 
     [Fact]

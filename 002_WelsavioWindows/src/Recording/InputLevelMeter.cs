@@ -1,5 +1,3 @@
-namespace Welsavio.Windows.Recording;
-
 using System.Diagnostics;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
@@ -7,6 +5,8 @@ using Welsavio.Core.Audio;
 using Welsavio.Core.Bridge;
 using Welsavio.Core.Recording;
 using Welsavio.Windows.Platform;
+
+namespace Welsavio.Windows.Recording;
 
 /// <summary>
 /// The recorder page's input meter: the preferred microphone, open while the page asks for levels.

@@ -1,5 +1,3 @@
-namespace Welsavio.Windows.Recording;
-
 using System.Buffers.Binary;
 using System.Diagnostics;
 using System.IO;
@@ -11,6 +9,8 @@ using Welsavio.Core.Bridge;
 using Welsavio.Core.Recording;
 using Welsavio.Windows.Platform;
 
+namespace Welsavio.Windows.Recording;
+
 /// <summary>
 /// Microphone and system audio through WASAPI, each side written as 16-bit mono at the rate of the
 /// first device it opened. Every buffer is placed where the timeline says it ends, so silence fills
@@ -18,7 +18,7 @@ using Welsavio.Windows.Platform;
 /// while paused. The planner picks the microphone; opening, closing and the watchdogs run on one
 /// serial queue.
 /// </summary>
-internal sealed class WasapiAudioCapture : IAudioCapture, IDisposable
+internal sealed class WasapiAudioCapture : IAudioCapture
 {
     /// <summary>How far a track may stray from the timeline before it is padded or trimmed: buffers
     /// arrive in bursts, so a small lag is jitter, not a gap.</summary>
@@ -83,24 +83,13 @@ internal sealed class WasapiAudioCapture : IAudioCapture, IDisposable
 
     /// <summary>A device that just appeared or became the default gets SettleDelay first: its first
     /// buffers can come out silent.</summary>
-    public void InputDevicesChanged() => _queue.Post(() => Later(MicSwitchPlanner.SettleDelay, () =>
-    {
-        FollowOutput();
-        Replan();
-    }));
+    public void InputDevicesChanged() => _queue.Post(() => Later(MicSwitchPlanner.SettleDelay, Replan));
 
     public void Stop() => _queue.Invoke(() =>
     {
         Close(_timeline?.Elapsed(Now) ?? TimeSpan.Zero);
         return true;
     });
-
-    public void Dispose()
-    {
-        Stop();
-        _queue.Post(() => _enumerator?.Dispose());
-        _queue.Dispose();
-    }
 
     /// <summary>A side that cannot start closes everything opened so far and names itself.</summary>
     private T OnSide<T>(CaptureSide side, Func<T> open)
@@ -191,7 +180,7 @@ internal sealed class WasapiAudioCapture : IAudioCapture, IDisposable
         var track = feed == _loopback ? _system : feed == _active ? _mic : null;
         if (track is null || _timeline is not { } timeline) return;
         var samples = feed.Convert(buffer, flags.HasFlag(AudioClientBufferFlags.Silent), track.Rate, out var peak);
-        if (track == _mic) Volatile.Write(ref _micLevel, peak);
+        if (track == _mic) Volatile.Write(ref _micLevel, Math.Min(peak, 1));
         track.Append(timeline, Now, samples);
     }
 
@@ -224,10 +213,8 @@ internal sealed class WasapiAudioCapture : IAudioCapture, IDisposable
     {
         if (feed == _loopback)
         {
+            // The rest of system.wav is silence, padded when the recording stops.
             _log("audio capture: system audio lost: " + error.Message);
-            _loopback = null;
-            feed.Dispose();
-            Later(MicSwitchPlanner.SettleDelay, FollowOutput);
         }
         else if (feed == _active || feed == _candidate)
         {
@@ -275,30 +262,6 @@ internal sealed class WasapiAudioCapture : IAudioCapture, IDisposable
         else if (plan.RetryLater)
         {
             Later(_planner.NextRebuildDelay(), Replan);
-        }
-    }
-
-    /// <summary>Loopback follows the default output, so a headset connected mid-meeting is still heard.</summary>
-    private void FollowOutput()
-    {
-        if (_timeline is null || _enumerator is null) return;
-        string? current = null;
-        if (_enumerator.TryGetDefaultAudioEndpoint(DataFlow.Render, Role.Console, out var device))
-        {
-            using (device) current = device.ID;
-        }
-
-        if (_loopback?.Uid == current) return;
-        _loopback?.Dispose();
-        _loopback = null;
-        if (current is null) return;
-        try
-        {
-            _loopback = Open(null);
-        }
-        catch (Exception e) when (e is not OutOfMemoryException)
-        {
-            _log("audio capture: system audio unavailable: " + e.Message);
         }
     }
 
