@@ -158,9 +158,11 @@ public partial class App : Application
         _services.Session.StateChanged += state => Dispatcher.InvokeAsync(() =>
         {
             if (state != AuthState.SignedIn) return;
-            _quickChat.Reload();
             ResumeUploads();
         });
+        // Not on the state change itself: the quick chat shares the main window's cookie store,
+        // which is cleared and only then seeded with the new session.
+        _main.SessionSeeded += _quickChat.Reload;
 
         _pet.OpenApp = _main.BringToFront;
         _pet.TogglePause = _recording.TogglePause;

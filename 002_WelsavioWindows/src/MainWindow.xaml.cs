@@ -33,6 +33,9 @@ public partial class MainWindow : Window
     /// <summary>Raised once the window has actually been taken to the tray, so the app can tell the user it is still running (DESKTOP-UP-01).</summary>
     internal event Action? HiddenToTray;
 
+    /// <summary>Raised once a signed-in start has seeded the session's cookies, so pages sharing the cookie store can load signed in.</summary>
+    internal event Action? SessionSeeded;
+
     internal MainWindow(ShellServices services, RecordingSession recording, IAudioDeviceCatalog microphones, IInputLevelMeter inputMeter, ScreenshotInbox screenshots, INotificationSink notifications)
     {
         InitializeComponent();
@@ -111,6 +114,7 @@ public partial class MainWindow : Window
                     // NeedsOnboarding loads the onboarding surface instead of the web app, so a
                     // user who still needs onboarding finishes it before reaching home.
                     await _web.StartAsync(state == AuthState.NeedsOnboarding ? ShellSurface.Onboarding : ShellSurface.Home);
+                    if (state == AuthState.SignedIn) SessionSeeded?.Invoke();
                 }
                 catch (Exception ex) when (ex is InvalidOperationException or System.Runtime.InteropServices.COMException)
                 {
