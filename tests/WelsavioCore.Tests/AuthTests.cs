@@ -174,6 +174,24 @@ public sealed class AuthTests
         Assert.Equal("r1", JsonDocument.Parse(_api.Body(SignOut)).RootElement.GetProperty("refresh_token").GetString());
     }
 
+    [Fact]
+    public async Task Sign_out_during_a_rotation_keeps_the_rotated_tokens_out()
+    {
+        await RestoreAsync(DateTimeOffset.UtcNow.AddSeconds(60));
+        var release = new TaskCompletionSource();
+        _api.Hold = release.Task;
+        _api.Answer = _ => Json(Tokens("r2"));
+        Task<string?> rotating = _session.ValidAccessTokenAsync();
+        while (_api.Calls.Count(c => c == Refresh) < 2)
+            await Task.Delay(10);
+
+        _session.SignOut();
+        release.SetResult();
+
+        Assert.Null(await rotating);
+        Assert.Equal((AuthState.SignedOut, (string?)null), (_session.State, _store.Value));
+    }
+
     /// Cold start from stored token r0, rotated to r1, onboarded.
     private Task RestoreAsync(DateTimeOffset? accessExp = null)
     {

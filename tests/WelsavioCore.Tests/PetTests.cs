@@ -157,6 +157,14 @@ public sealed class PetTests
         Assert.DoesNotContain(flow.Cards, c => c.Id == "c1");
     }
 
+    [Fact]
+    public void Page_messages_parse_to_events_and_a_non_string_type_is_ignored()
+    {
+        Assert.Equal(new PetChatEvent.Sent("c1", "conv-1", "hi"), PetChatEvent.Parse(
+            """{"type":"welsavio-pet-chat","event":{"type":"sent","clientId":"c1","conversationId":"conv-1","prompt":"hi"}}"""));
+        Assert.Null(PetChatEvent.Parse("""{"type":5,"event":{"type":"ready"}}"""));
+    }
+
     // --- drag ---
 
     [Fact]

@@ -99,6 +99,25 @@ public sealed class RecordingTests : IDisposable
         Assert.False(Directory.Exists(dir));
     }
 
+    [Fact]
+    public async Task Without_an_engine_the_mix_is_kept_as_a_failed_upload()
+    {
+        var capture = new FakeCapture();
+        var session = new RecordingSession(new RecordingStore(_root), capture, () => null, new FakeEncoder(), (_, _) => null, NoWait);
+        session.Start();
+        capture.Now = TimeSpan.FromSeconds(1);
+        var dir = session.Stop()!;
+        await session.WhenIdle();
+
+        Assert.Equal("failed", session.Snapshot().Upload.Phase);
+        Assert.True(File.Exists(Path.Combine(dir, UploadManifest.FileName)));
+
+        var recovery = new UploadRecovery(new RecordingStore(_root), (_, _) => null);
+        recovery.Enqueue(dir);
+        await recovery.WhenIdle();
+        Assert.True(Directory.Exists(dir));
+    }
+
     // --- launch: recovery and the store ---
 
     [Fact]

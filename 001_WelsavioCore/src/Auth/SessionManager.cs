@@ -231,6 +231,16 @@ public sealed class SessionManager
             }
 
             SessionTokens tokens = await _client.RefreshAsync(refresh, ct).ConfigureAwait(false);
+            lock (_lock)
+            {
+                // A sign-out or a new sign-in while the refresh was in flight replaced the token;
+                // the rotated pair must not revive the old session.
+                if (_refreshToken != refresh)
+                {
+                    return;
+                }
+            }
+
             // Tokens are saved only after success; a failed refresh leaves the previous tokens
             // both in memory and on disk.
             Store(tokens);

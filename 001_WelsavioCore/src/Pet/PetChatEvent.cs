@@ -16,6 +16,7 @@ public abstract record PetChatEvent
             // type; anything else is ignored.
             if (root.ValueKind != JsonValueKind.Object
                 || !root.TryGetProperty("type", out JsonElement rootType)
+                || rootType.ValueKind != JsonValueKind.String
                 || rootType.GetString() != MessageType
                 || !root.TryGetProperty("event", out JsonElement evt)
                 || evt.ValueKind != JsonValueKind.Object

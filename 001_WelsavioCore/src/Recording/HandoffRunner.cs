@@ -28,7 +28,7 @@ public static class HandoffRunner
 
     public static async Task<HandoffOutcome> RunAsync(
         string directory,
-        Func<UploadManifest, UploadEngine> engineFor,
+        Func<UploadManifest, UploadEngine?> engineFor,
         Func<string, Task>? onMinted = null,
         Func<TimeSpan, CancellationToken, Task>? delay = null,
         CancellationToken ct = default)
@@ -61,6 +61,11 @@ public static class HandoffRunner
             // A fresh engine per attempt picks up the latest manifest, so work finished by an
             // earlier attempt resumes where it stopped.
             var engine = engineFor(manifest);
+            if (engine is null)
+            {
+                // No engine can be built now; the directory stays for the next launch.
+                return new HandoffOutcome.Failed(manifest.RecordingId, "Upload isn't available.", false);
+            }
             try
             {
                 // Cancellation surfaces as OperationCanceledException, which is not caught here

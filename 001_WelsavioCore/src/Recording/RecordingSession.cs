@@ -436,16 +436,22 @@ public sealed class RecordingSession
             Duration = result.DurationSeconds,
             CalendarEventId = calendarEvent,
         };
-        // The manifest is written before the raw tracks are deleted, so at no point does the
-        // folder hold neither the raw tracks nor a record of the mix.
-        manifest.Save(directory);
-        // The raw tracks are no longer needed: the mix and channels are what upload.
-        RecordingStore.DeleteFiles(directory, ["mic.wav", "system.wav"]);
-        lock (_lock)
+        try
         {
-            _mixesInFlight--;
+            // The manifest is written before the raw tracks are deleted, so at no point does the
+            // folder hold neither the raw tracks nor a record of the mix.
+            manifest.Save(directory);
+            // The raw tracks are no longer needed: the mix and channels are what upload.
+            RecordingStore.DeleteFiles(directory, ["mic.wav", "system.wav"]);
         }
-        RaiseLater();
+        finally
+        {
+            lock (_lock)
+            {
+                _mixesInFlight--;
+            }
+            RaiseLater();
+        }
 
         // The handoff starts only after the mixing indicator is cleared, so upload progress and
         // mixing are never shown at the same time.
@@ -507,7 +513,13 @@ public sealed class RecordingSession
             Publish(UploadStatus.Uploading(manifest.RecordingId), generation);
             // One engine per attempt, built from the latest manifest, so a retry resumes the
             // recording already created on the server.
-            UploadEngine engine = _engineFor(directory, manifest)!;
+            UploadEngine? engine = _engineFor(directory, manifest);
+            if (engine is null)
+            {
+                // No engine can be built now: the mix stays on disk and is offered as a failed upload.
+                Publish(UploadStatus.Failed("Upload isn't available.", manifest.RecordingId), generation);
+                return;
+            }
             try
             {
                 var id = await engine.RunAsync(minted =>

@@ -29,16 +29,19 @@ public sealed class SerialQueue : IDisposable
     /// waiting on its own thread.</summary>
     public bool IsCurrent => Thread.CurrentThread == _thread;
 
-    /// <summary>Queue work and return — never waits. Calling this after Dispose is a no-op.</summary>
-    public void Post(Action work)
+    /// <summary>Queue work and return — never waits. Calling this after Dispose is a no-op and
+    /// returns false.</summary>
+    public bool Post(Action work)
     {
         try
         {
             _work.Add(work);
+            return true;
         }
         catch (InvalidOperationException)
         {
             // Adding has completed: the owner is mid-Dispose or already disposed.
+            return false;
         }
     }
 
@@ -79,7 +82,7 @@ public sealed class SerialQueue : IDisposable
         // Asynchronous continuations keep the consumer thread from running the waiter's code
         // inside SetResult.
         var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
-        Post(() =>
+        bool queued = Post(() =>
         {
             try
             {
@@ -91,9 +94,9 @@ public sealed class SerialQueue : IDisposable
             }
         });
 
-        // If Post was dropped the task can never complete; checking IsAddingCompleted turns that
-        // hang into a throw. Work queued just before Dispose still runs, so its result wins.
-        if (_work.IsAddingCompleted && !done.Task.IsCompleted)
+        // If Post was dropped the task can never complete, so that hang becomes a throw. Work
+        // queued before Dispose still runs, so its result wins.
+        if (!queued)
         {
             throw new ObjectDisposedException("SerialQueue");
         }

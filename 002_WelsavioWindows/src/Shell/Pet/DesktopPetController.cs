@@ -177,6 +177,7 @@ internal sealed class DesktopPetController : IDesktopPetSwitch, IDisposable {
         Sync(_motion.Appear());
         UpdateBar();
         UpdateCards();
+        ShowTopBubble();
         _pointerTimer.Start();
         ShowingChanged?.Invoke();
     }

@@ -134,6 +134,15 @@ sealed class PetQuickChat
           Close();
           EventReceived?.Invoke(new PetChatEvent.Close());
         }
+        if (e.ProcessFailedKind == CoreWebView2ProcessFailedKind.BrowserProcessExited)
+        {
+          // The browser went with it and this web view is closed: the next open builds a new one.
+          _view = null;
+          _init = null;
+          _ready = false;
+          _ = _window.Dispatcher.InvokeAsync(view.Dispose);
+          return;
+        }
         Reload();
       };
       core.Navigate(_env.Web(Path).AbsoluteUri);
