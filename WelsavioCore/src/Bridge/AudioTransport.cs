@@ -16,13 +16,13 @@ public static class AudioTransport
     public static string? FromEndpoint(string? enumeratorName, string? instancePath)
     {
         // A blank enumerator name counts as missing, so the path is parsed instead.
-        var transport = string.IsNullOrWhiteSpace(enumeratorName) ? EnumeratorOf(instancePath) : enumeratorName;
+        var enumerator = string.IsNullOrWhiteSpace(enumeratorName) ? EnumeratorOf(instancePath) : enumeratorName;
         // An unrecognised or absent enumerator gives null rather than a guessed transport.
-        if (string.IsNullOrWhiteSpace(transport))
+        if (string.IsNullOrWhiteSpace(enumerator))
             return null;
         // Bluetooth adapters enumerate under several BTH* names; matched by prefix
         // rather than a list.
-        return transport.Trim().ToUpperInvariant() switch
+        return enumerator.Trim().ToUpperInvariant() switch
         {
             "USB" => Usb,
             var t when t.StartsWith("BTH", StringComparison.Ordinal) => Bluetooth,

@@ -36,7 +36,7 @@ public static class PromptTiming
     {
         // Past start plus Grace this is negative, so it is floored at one second and the countdown
         // never reads zero or below.
-        var leave = reminder.StartAt + UpcomingMeetingWatcher.Grace - now;
-        return leave < TimeSpan.FromSeconds(1) ? TimeSpan.FromSeconds(1) : leave;
+        var remaining = reminder.StartAt + UpcomingMeetingWatcher.Grace - now;
+        return remaining < TimeSpan.FromSeconds(1) ? TimeSpan.FromSeconds(1) : remaining;
     }
 }

@@ -40,7 +40,7 @@ public sealed class PetDrag(
     /// window at all, not a request to move it to 0, 0), and whether this
     /// movement is the one that crossed the threshold.
     /// </returns>
-    public (PetState? RunningLeft, (double X, double Y)? Origin, bool Began) Move(double mouseX, double mouseY)
+    public (PetState? Running, (double X, double Y)? Origin, bool Began) Move(double mouseX, double mouseY)
     {
         PetState? running = null;
         var began = false;

@@ -87,14 +87,14 @@ public static class PetLayout
             // under the pet. If 420 does not fit below, its bottom is set 70 past startY (the
             // 46-high slot plus 24), so the card grows upward from the slot.
             var cardY = startY - 6;
-            var below2 = cardY + height <= visible.Bottom;
-            var y = below2
+            var fitsBelow = cardY + height <= visible.Bottom;
+            var y = fitsBelow
                 ? cardY // arrow up
                 : startY + 46 + 24 - height;
             // Clamp to the work area after choosing the side. On a work area shorter than 420, Max
             // then Min leaves the card's bottom on visible.Bottom and its top off screen.
             y = Math.Min(Math.Max(y, visible.Top), visible.Bottom - height);
-            composerPlacement = below2 ? PetComposerPlacement.Below : PetComposerPlacement.Above;
+            composerPlacement = fitsBelow ? PetComposerPlacement.Below : PetComposerPlacement.Above;
             composerRect = new PetRect(x, y, width, height);
         }
 

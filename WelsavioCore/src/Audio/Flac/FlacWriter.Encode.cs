@@ -17,7 +17,7 @@ public sealed partial class FlacWriter
 
         // Count of bytes in the coding; 7 bytes is the FLAC extension past UTF-8 that reaches 36
         // bits.
-        int extra = value switch
+        int byteCount = value switch
         {
             < 0x800 => 2,
             < 0x1_0000 => 3,
@@ -26,15 +26,15 @@ public sealed partial class FlacWriter
             < 0x8000_0000 => 6,
             _ => 7,
         };
-        // The lead byte keeps 7 - extra data bits; with 7 bytes all six continuations carry the
-        // data, so it keeps none.
-        int dataBits = extra == 7 ? 0 : 7 - extra;
-        // Sets 'extra' top ones then a zero: for extra = 3, 0xFF00 >>> 3 = 0x1FE0, masked gives
-        // 0xE0 (1110xxxx).
-        uint leadMask = (uint)(extra == 7 ? 0xFE : (0xFF00 >>> extra) & 0xFF);
-        _bits.WriteBits(leadMask | (((uint)(value >> (6 * (extra - 1)))) & ((1u << dataBits) - 1)), 8);
+        // The lead byte keeps 7 - byteCount data bits; with 7 bytes all six continuations carry
+        // the data, so it keeps none.
+        int dataBits = byteCount == 7 ? 0 : 7 - byteCount;
+        // Sets 'byteCount' top ones then a zero: for byteCount = 3, 0xFF00 >>> 3 = 0x1FE0, masked
+        // gives 0xE0 (1110xxxx).
+        uint leadMask = (uint)(byteCount == 7 ? 0xFE : (0xFF00 >>> byteCount) & 0xFF);
+        _bits.WriteBits(leadMask | (((uint)(value >> (6 * (byteCount - 1)))) & ((1u << dataBits) - 1)), 8);
         // Each continuation byte is 10xxxxxx carrying the next 6 bits, most significant first.
-        for (int i = extra - 2; i >= 0; i--)
+        for (int i = byteCount - 2; i >= 0; i--)
             _bits.WriteBits(0x80u | ((uint)(value >> (6 * i)) & 0x3F), 8);
     }
 
