@@ -133,8 +133,7 @@ public sealed partial class FlacWriter
         // x[order].
         for (int i = order; i < x.Length; i++)
         {
-            int j = i - order;
-            residual[j] = order switch
+            residual[i - order] = order switch
             {
                 0 => x[i],
                 1 => x[i] - x[i - 1],
