@@ -89,7 +89,7 @@ public sealed class AudioTests : IDisposable
         Assert.Equal(36 + 48000 * 2, BinaryPrimitives.ReadInt32LittleEndian(header.AsSpan(4)));
         // Frame 0 was cancelled (to silence); frame 1 was cleared before the throw, yet mixes the raw mic.
         var expected = Enumerable.Range(0, 48000)
-            .Select(n => n < 480 ? 0 : (int)Math.Min(Math.Round(n / 3.0), 15999));
+            .Select(n => n < IEchoCanceller.FrameSize ? 0 : (int)Math.Min(Math.Round(n / 3.0), 15999));
         Assert.Equal(expected, mixed);
     }
 

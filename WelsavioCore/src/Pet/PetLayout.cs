@@ -62,35 +62,35 @@ public static class PetLayout
 
         // The order of these calls sets the stacking order: recording bar, quick bar, then cards.
         // Each takes the next free slot on one side.
-        var recordingBar = r.RecordingBar ? Stack(176, 36) : (PetRect?)null;
+        var recordingBar = r.RecordingBar ? Stack(PetMetrics.RecordingBarWidth, PetMetrics.RecordingBarHeight) : (PetRect?)null;
         var quickBar = r.QuickBar is { } quickSize
             ? Frame(Stack(quickSize.Width, quickSize.Height, 4))
             : (PetRect?)null;
         var cardsRect = r.CardsHeight is { } cardsHeight
-            ? Frame(Stack(320, cardsHeight, 4))
+            ? Frame(Stack(PetMetrics.CardWidth, cardsHeight, 4))
             : (PetRect?)null;
 
         PetRect? composerRect = null;
         var composerPlacement = PetComposerPlacement.Below;
         if (r.Composer)
         {
-            double width = 380;
-            double height = 420;
+            double width = PetMetrics.ComposerWidth;
+            double height = PetMetrics.ComposerHeight;
             var x = Math.Min(Math.Max(pet.CenterX - width / 2, visible.Left), visible.Right - width);
             double gap = 4;
             // Below the pet in the same slot its cards and quick bar use. Above it once that
             // would leave the work area.
-            var startY = below + gap + 46 <= visible.Bottom
+            var startY = below + gap + PetMetrics.PillHeight <= visible.Bottom
                 ? below + gap
-                : above - gap - 46;
+                : above - gap - PetMetrics.PillHeight;
             // The composer card starts 6 above the slot, so its arrow can reach up into the gap
             // under the pet. If 420 does not fit below, its bottom is set 70 past startY (the
             // 46-high slot plus 24), so the card grows upward from the slot.
-            var cardY = startY - 6;
+            var cardY = startY - PetMetrics.PillInsetTop;
             var fitsBelow = cardY + height <= visible.Bottom;
             var y = fitsBelow
                 ? cardY // arrow up
-                : startY + 46 + 24 - height;
+                : startY + PetMetrics.PillHeight + PetMetrics.PillInsetBottom - height;
             // Clamp to the work area after choosing the side. On a work area shorter than 420, Max
             // then Min leaves the card's bottom on visible.Bottom and its top off screen.
             y = Math.Min(Math.Max(y, visible.Top), visible.Bottom - height);
@@ -103,11 +103,11 @@ public static class PetLayout
         double bubbleTailY = 30;
         if (r.BubbleHeight is { } bubbleHeight)
         {
-            double bubbleWidth = 273;
+            double bubbleWidth = PetMetrics.BubbleWidth;
 
             var bubbleX = bubbleSide == PetBubbleSide.Left
-                ? pet.Left + 12 - bubbleWidth
-                : pet.Right - 12;
+                ? pet.Left + PetMetrics.BubbleOverlap - bubbleWidth
+                : pet.Right - PetMetrics.BubbleOverlap;
             var bubbleY = pet.Bottom - 8 - bubbleHeight;
             bubbleY = Math.Min(Math.Max(bubbleY, visible.Top), visible.Bottom - bubbleHeight);
             // The tail points at a spot 66% of the pet's height up from its bottom, measured from
@@ -125,12 +125,12 @@ public static class PetLayout
     /// when it would leave the screen.</summary>
     public static PetBubbleSide BubbleSide(PetRect pet, PetRect visible)
     {
-        double bubbleWidth = 273;
+        double bubbleWidth = PetMetrics.BubbleWidth;
         var side = pet.CenterX > visible.CenterX ? PetBubbleSide.Left : PetBubbleSide.Right;
         // Mirror only when the flipped side fits. If neither side fits, the second check can send
         // it back to Left.
-        if (side == PetBubbleSide.Left && pet.Left + 12 - bubbleWidth < visible.Left) side = PetBubbleSide.Right;
-        if (side == PetBubbleSide.Right && pet.Right - 12 + bubbleWidth > visible.Right) side = PetBubbleSide.Left;
+        if (side == PetBubbleSide.Left && pet.Left + PetMetrics.BubbleOverlap - bubbleWidth < visible.Left) side = PetBubbleSide.Right;
+        if (side == PetBubbleSide.Right && pet.Right - PetMetrics.BubbleOverlap + bubbleWidth > visible.Right) side = PetBubbleSide.Left;
         return side;
     }
 }

@@ -86,7 +86,7 @@ public sealed class RecordingStore
                     // grace clock.
                     var marker = CaptureMarker.Load(dir);
                     return marker is not null
-                        ? marker.BelongsTo(apiBase) && marker.FinalizeAttempts < 3
+                        ? marker.BelongsTo(apiBase) && marker.FinalizeAttempts < CaptureMarker.MaxFinalizeAttempts
                             && now - marker.StartedAt < UnfinishedGrace
                         : now - _createdAt(dir) < UnfinishedGrace; // no marker: grace from creation
                 })
