@@ -61,7 +61,7 @@ public partial class App : Application
     {
         base.OnStartup(e);
 
-        // One app per user (D-06): a later launch -- the user's, or the OS's for a welsavio:// link
+        // One app per user: a later launch -- the user's, or the OS's for a welsavio:// link
         // or a toast click -- hands its argument to the first one and exits.
         var id = "Welsavio-" + WindowsIdentity.GetCurrent().User!.Value;
         _instance = new Mutex(true, @"Local\" + id, out var first);

@@ -18,7 +18,7 @@ using Welsavio.Windows.Shell;
 /// <summary>
 /// The window that hosts the web app. A native WebView2 loads the deployed web app once signed in.
 /// There is no other UI layer -- the app is the web app, wrapped.
-/// Sign-in is the one thing rendered natively (APP-SCREENS-01), because signing in is what makes everything else possible.
+/// Sign-in is the one thing rendered natively, because signing in is what makes everything else possible.
 /// </summary>
 public partial class MainWindow : Window
 {
@@ -30,7 +30,7 @@ public partial class MainWindow : Window
     readonly WebShell _web;
     bool _allowClose;
 
-    /// <summary>Raised once the window has actually been taken to the tray, so the app can tell the user it is still running (DESKTOP-UP-01).</summary>
+    /// <summary>Raised once the window has actually been taken to the tray, so the app can tell the user it is still running.</summary>
     internal event Action? HiddenToTray;
 
     /// <summary>Raised once a signed-in start has seeded the session's cookies, so pages sharing the cookie store can load signed in.</summary>
@@ -51,7 +51,7 @@ public partial class MainWindow : Window
         LoadingText.Text = Strings.Loading;
         SignInTitle.Text = Strings.SignInTitle;
         SignInBody.Text = Strings.SignInBody;
-        SignInButton.Content = Strings.SignInButton;   // D-03: the native sign-in control
+        SignInButton.Content = Strings.SignInButton;   // the native sign-in control
 
         // Session and Login events can arrive on any thread, so both are marshalled to the UI
         // dispatcher before they touch controls.
@@ -152,7 +152,7 @@ public partial class MainWindow : Window
         ExternalBrowser.Open(_services.Login.BeginBrowserSignIn());
     }
 
-    /// <summary>Another copy of Welsavio was launched -- or the OS re-launched this one under the welsavio:// scheme. Never a second window (D-06).</summary>
+    /// <summary>Another copy of Welsavio was launched -- or the OS re-launched this one under the welsavio:// scheme. Never a second window.</summary>
     internal void HandleActivation(string message)
     {
         BringToFront();
@@ -212,7 +212,7 @@ public partial class MainWindow : Window
         _web.RegisterBridge(register);
     }
 
-    /// <summary>A calendar notification's Join button. The same page open as the call start's `navigate` frame (DESKTOP-SP-03).</summary>
+    /// <summary>A calendar notification's Join button. The same page open as the call start's `navigate` frame.</summary>
     internal void OpenPath(string path)
     {
         BringToFront();

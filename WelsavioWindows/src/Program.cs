@@ -31,7 +31,7 @@ internal static class Program
         VelopackApp.Build()
             .OnBeforeUninstallFastCallback(_ =>
             {
-                // Removing the app must not leave welsavio:// pointing at a folder that no longer exists (WIN-ARCH-02 §3).
+                // Removing the app must not leave welsavio:// pointing at a folder that no longer exists.
                 ProtocolRegistration.UnregisterIfOwnedByThisInstall();
                 // Notification registration is removed along with the protocol so that
                 // uninstalling leaves no registration behind.
@@ -55,7 +55,7 @@ internal static class Program
 /// Everything the web surface needs, built once in App.OnStartup. HttpClient lifetime is managed here, not by the
 /// consumer -- App must not dispose what its children share.
 ///
-/// The two clients are separate (WIN-ARCH-02 §2). The API client runs with cookies off because a shared cookie container would make the
+/// The two clients are separate. The API client runs with cookies off because a shared cookie container would make the
 /// signed-out web content's session cookie ride along on every native call. The storage one has a long timeout: one PUT is an entire meeting.
 /// </summary>
 internal sealed class ShellServices
@@ -91,7 +91,7 @@ internal sealed class ShellServices
         // is carried explicitly.
         var http = new HttpClient(new HttpClientHandler { UseCookies = false })
         {
-            Timeout = TimeSpan.FromSeconds(30),   // FEAT-AUTH-02: RestoreAsync and the login callback ride on this client
+            Timeout = TimeSpan.FromSeconds(30),   // RestoreAsync and the login callback ride on this client
         };
         http.DefaultRequestHeaders.UserAgent.ParseAdd($"WelsavioDesktop-Windows/{AppVersion}");
         return new ShellServices(env, http);

@@ -35,7 +35,7 @@ internal static class Strings
         ? "Welsavio 需要 Microsoft Edge WebView2 运行时。请从微软官网安装后重新打开 Welsavio。"
         : "Welsavio needs the Microsoft Edge WebView2 Runtime. Install it from Microsoft, then reopen Welsavio.";
 
-    // Tray menu (DESKTOP-RA-01..03).
+    // Tray menu.
     public static string TrayOpen => Zh ? "打开 Welsavio" : "Open Welsavio";
 
     public static string TrayCheckForUpdates => Zh ? "检查更新" : "Check for updates";
@@ -54,7 +54,7 @@ internal static class Strings
 
     public static string TrayScreenshot => Zh ? "截图发给 Welsavio" : "Send screenshot to Welsavio";
 
-    // The annotation window's own buttons (Platform/ScreenshotAnnotator.cs). One line each: a toolbar cell is far too small for sentences.
+    // The annotation window's own buttons (Shell/ScreenshotController.cs). One line each: a toolbar cell is far too small for sentences.
     public static string ScreenshotCopy => Zh ? "复制" : "Copy";
 
     public static string ScreenshotCancel => Zh ? "取消" : "Cancel";
@@ -74,7 +74,7 @@ internal static class Strings
 
     public static string TrayTooltipPaused => Zh ? "Welsavio · 录音已暂停" : "Welsavio · Recording paused";
 
-    // Prompts (DESKTOP-SCR-01, WIN-PERM-01). The dialog detail text is shown verbatim -- Core never appends a period.
+    // Prompts. The dialog detail text is shown verbatim -- Core never appends a period.
     public static string RecordingFailedTitle => Zh ? "录音没能开始" : "Recording didn't start";
 
     public static string UploadFailedTitle => Zh ? "录音还没传上去" : "Recording not uploaded yet";
@@ -105,14 +105,14 @@ internal static class Strings
 
     public static string SavingRecordingBody => Zh ? "处理完就退出。" : "Welsavio will quit when it's done.";
 
-    // WIN-PROBE-02: closing the window hides it to the tray.
+    // Closing the window hides it to the tray.
     public static string StillRunningTitle => Zh ? "Welsavio 还在运行" : "Welsavio is still running";
 
     public static string StillRunningBody => Zh
         ? "关掉窗口后，Welsavio 留在任务栏右下角的托盘里。要彻底退出，右键托盘图标，选「退出 Welsavio」。"
         : "Closing the window keeps Welsavio in the system tray. To quit, right-click the tray icon and choose Quit Welsavio.";
 
-    // DESKTOP-UP-01: an update is invisible until the next launch, so the user is told when one is ready.
+    // An update is invisible until the next launch, so the user is told when one is ready.
     public static string UpdateReadyTitle => Zh ? "Welsavio 新版本已下载" : "Welsavio update downloaded";
 
     /// <summary>
@@ -149,7 +149,7 @@ internal static class Strings
         ? new("回到 Welsavio", "暂停", "继续", "停止录音", "拖动")
         : new("Back to Welsavio", "Pause", "Resume", "Stop recording", "Drag to move");
 
-    // Record-prompt notification (DESKTOP-SP-01).
+    // Record-prompt notification.
     public static string MeetingDetected => Zh ? "检测到会议" : "Meeting detected";
     public static string RecordAction => Zh ? "录音" : "Record";
     public static string JoinAction => Zh ? "开始会议" : "Join";
@@ -157,10 +157,10 @@ internal static class Strings
     public static string StartingSoon => Zh ? "即将开始" : "Starting soon";
     public static string Started => Zh ? "已开始" : "Started";
 
-    // Toast body (DESKTOP-SIGN-01).
+    // Toast body.
     public static string MeetingTakeNotes => Zh ? "要我帮你记下这场会议吗？" : "Want me to take notes on this one?";
 
-    // Desktop pet (DESKTOP-PET-01).
+    // Desktop pet.
     public static string TrayShowPet => Zh ? "显示桌面宠物" : "Show desktop pet";
     public static string PetHide => Zh ? "隐藏桌面宠物" : "Hide desktop pet";
     public static string PetNewChat => Zh ? "新对话" : "New chat";
