@@ -491,7 +491,7 @@ sealed class RecorderSurfaces : IDisposable
 
         // An empty title falls back to a placeholder rather than a blank line.
         var title = pending.Title.Length > 0 ? pending.Title : Strings.Untitled;
-        var detail = time.Length > 0 ? $"{prefix} · {time}" : prefix;
+        var timing = time.Length > 0 ? $"{prefix} · {time}" : prefix;
 
         // The wall clock is the meeting's — a later timed-out start never
         // buys itself more air time than the panel's own life.
@@ -501,7 +501,7 @@ sealed class RecorderSurfaces : IDisposable
         {
             _reminderToast.Retract();
             _pet.ShowBubble(ReminderBubbleId, Core.Pet.PetState.Jumping, new PetBubbleMessage(
-                title: detail,
+                title: timing,
                 detail: title,
                 action: pending.JoinUrl is null
                     ? null

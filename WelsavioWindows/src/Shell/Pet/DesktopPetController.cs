@@ -104,13 +104,13 @@ internal sealed class DesktopPetController : IDesktopPetSwitch, IDisposable {
     public void ShowBubble(string id, PetState mood, PetBubbleMessage message) {
         // True when this id is new; a replaced bubble updates its text without making the pet
         // react again.
-        var wasEmpty = _bubbles.All(b => b.Id != id);
+        var isNew = _bubbles.All(b => b.Id != id);
         // Removing before adding moves a re-shown id to the end, so it becomes the top bubble that
         // ShowTopBubble draws.
         _bubbles.RemoveAll(b => b.Id == id);
         _bubbles.Add((id, message));
         ShowTopBubble();
-        if (wasEmpty) React(mood);
+        if (isNew) React(mood);
     }
 
     public void DismissBubble(string id) {
@@ -426,8 +426,8 @@ internal sealed class DesktopPetController : IDesktopPetSwitch, IDisposable {
         if (engaged) HideQuickBar();
         if (pose is { } carry) Sync(_motion.SetDrag(carry));
         if (origin is { } moved) {
-            PetNative.MoveTo(_window, moved.Item1, moved.Item2);
-            _attachments?.Follow(moved.Item1 - _dragLastOrigin.X, moved.Item2 - _dragLastOrigin.Y);
+            PetNative.MoveTo(_window, moved.X, moved.Y);
+            _attachments?.Follow(moved.X - _dragLastOrigin.X, moved.Y - _dragLastOrigin.Y);
             _dragLastOrigin = moved;
         }
     }

@@ -158,18 +158,18 @@ internal sealed class PetAttachments
             _quickBarWindow.Place(_pet, _quickBar, quickBar.Scale(scale), quickBar.Width, quickBar.Height);
         }
         // Its own surface rather than a stack over the bubble.
-        if (_cards is not null && geometry.Cards is { } seen)
+        if (_cards is not null && geometry.Cards is { } cards)
         {
-            _cardsWindow.Place(_pet, _cards, seen.Scale(scale), seen.Width, seen.Height);
+            _cardsWindow.Place(_pet, _cards, cards.Scale(scale), cards.Width, cards.Height);
         }
 
-        if (_composer is not null && geometry.Composer is { } text)
+        if (_composer is not null && geometry.Composer is { } composer)
         {
             // Its own small window rather than a surface over the pet's.
             ComposerPlacement = geometry.ComposerPlacement;
             // Only the composer's position is set here, in physical pixels; its size stays its
             // own.
-            PetNative.MoveTo(_composer, text.X * scale, text.Y * scale);
+            PetNative.MoveTo(_composer, composer.X * scale, composer.Y * scale);
         }
 
         if (spoken is not null && geometry.Bubble is { } speech)

@@ -43,7 +43,7 @@ internal sealed class PetBubbleView : Grid
 
     // When true, 9 extra points of margin go on the left (column at 27, dismiss at 10); otherwise
     // they go on the right (column at 23, dismiss at 19).
-    var lobe = side == PetBubbleSide.Right;
+    var tailOnLeft = side == PetBubbleSide.Right;
     // Shadows are added to the canvas before the fill so that they paint beneath it.
     _shadows = PetStyle.ShadowLayers(() => new Path { })
       .Cast<Path>()
@@ -52,7 +52,7 @@ internal sealed class PetBubbleView : Grid
     _shapes.Children.Add(_fill);
     Children.Add(_shapes);
 
-    var traces = new StackPanel { Margin = new Thickness(0, 0, 16, 0) };
+    var text = new StackPanel { Margin = new Thickness(0, 0, 16, 0) };
     var kicker = new StackPanel { Orientation = Orientation.Horizontal };
     if (message.KickerIcon is { } icon)
       kicker.Children.Add(new Image
@@ -65,22 +65,22 @@ internal sealed class PetBubbleView : Grid
         VerticalAlignment = VerticalAlignment.Center
       });
     kicker.Children.Add(PetStyle.Lines(message.Kicker, 12, FontWeights.Medium, PetStyle.Muted50, 1, 16));
-    traces.Children.Add(kicker);
+    text.Children.Add(kicker);
 
     var title = PetStyle.Lines(message.Title, 14, FontWeights.SemiBold, PetStyle.Ink, 2, 19);
     title.Margin = new Thickness(0, 3, 0, 0);
-    traces.Children.Add(title);
+    text.Children.Add(title);
     if (message.Detail is { Length: > 0 } detail)
     {
       var line = PetStyle.Lines(detail, 13, FontWeights.Normal, PetStyle.Muted52, 1, 18);
       line.Margin = new Thickness(0, 3, 0, 0);
-      traces.Children.Add(line);
+      text.Children.Add(line);
     }
 
     // Horizontal margins of 18 and 14 plus 9 on one side keep the text inside the body and off the
     // 9-point notch strip.
-    var column = new StackPanel { Margin = new Thickness(18 + (lobe ? 9 : 0), 14, 14 + (lobe ? 0 : 9), 14) };
-    column.Children.Add(traces);
+    var column = new StackPanel { Margin = new Thickness(18 + (tailOnLeft ? 9 : 0), 14, 14 + (tailOnLeft ? 0 : 9), 14) };
+    column.Children.Add(text);
     if (message.Action is { } action)
     {
       var actionButton = ActionButton(action);
@@ -123,7 +123,7 @@ internal sealed class PetBubbleView : Grid
 
     // Dismiss floats over the top corner of the card, shown while the pointer is over the bubble.
     var dismiss = PetStyle.DismissButton(message.OnDismiss, dismissTooltip);
-    dismiss.Margin = new Thickness(0, 10, 10 + (lobe ? 0 : 9), 0);
+    dismiss.Margin = new Thickness(0, 10, 10 + (tailOnLeft ? 0 : 9), 0);
     Children.Add(dismiss);
 
     // A transparent brush rather than null makes the whole grid hit-testable, so MouseEnter and
@@ -176,15 +176,15 @@ internal sealed class PetBubbleView : Grid
     foreach (var shadow in _shadows) shadow.Data = data;
   }
 
-  /// <summary>The silhouette: a rounded rectangle with a notch on the lobe side, its tip at
+  /// <summary>The silhouette: a rounded rectangle with a notch on the tail side, its tip at
   /// <paramref name="tailY"/>.</summary>
   private static Geometry Outline(double width, double height, bool tailOnRight, double tailY)
   {
     const double inset = 18;
     // The body spans 264 points: from 0 to 264 with the tail on the right, or from 9 to 273 with
     // it on the left, leaving a 9-point strip for the notch.
-    var lobe = tailOnRight ? 0.0 : 9;
-    var right = lobe + width - 9;
+    var bodyLeft = tailOnRight ? 0.0 : 9;
+    var right = bodyLeft + width - 9;
     var notch = PetMetrics.ClampTail(tailY, height);
     // Half the notch's base height: the notch is 16 points tall, centred on the clamped tip.
     const double half = 8;
@@ -195,7 +195,7 @@ internal sealed class PetBubbleView : Grid
     {
       // The figure is traced clockwise from the top-left corner; each side's notch is inserted
       // between its corner arcs.
-      context.BeginFigure(new Point(lobe + inset, 0), isFilled: true, isClosed: true);
+      context.BeginFigure(new Point(bodyLeft + inset, 0), isFilled: true, isClosed: true);
       context.LineTo(new Point(right - inset, 0), true, true);
       context.ArcTo(new Point(right, inset), corner, 0, false, SweepDirection.Clockwise, true, true);
       if (tailOnRight)
@@ -206,16 +206,16 @@ internal sealed class PetBubbleView : Grid
       }
       context.LineTo(new Point(right, height - inset), true, true);
       context.ArcTo(new Point(right - inset, height), corner, 0, false, SweepDirection.Clockwise, true, true);
-      context.LineTo(new Point(lobe + inset, height), true, true);
-      context.ArcTo(new Point(lobe, height - inset), corner, 0, false, SweepDirection.Clockwise, true, true);
+      context.LineTo(new Point(bodyLeft + inset, height), true, true);
+      context.ArcTo(new Point(bodyLeft, height - inset), corner, 0, false, SweepDirection.Clockwise, true, true);
       if (!tailOnRight)
       {
-        context.LineTo(new Point(lobe, notch + half), true, true);
+        context.LineTo(new Point(bodyLeft, notch + half), true, true);
         context.LineTo(new Point(0, notch), true, true);            // the tip sits past the body, at the pet
-        context.LineTo(new Point(lobe, notch - half), true, true);
+        context.LineTo(new Point(bodyLeft, notch - half), true, true);
       }
-      context.LineTo(new Point(lobe, inset), true, true);
-      context.ArcTo(new Point(lobe + inset, 0), corner, 0, false, SweepDirection.Clockwise, true, true);
+      context.LineTo(new Point(bodyLeft, inset), true, true);
+      context.ArcTo(new Point(bodyLeft + inset, 0), corner, 0, false, SweepDirection.Clockwise, true, true);
     }
     // Freezing makes the geometry immutable, so the fill and shadow paths can share it.
     geometry.Freeze();
