@@ -151,7 +151,7 @@ internal sealed class ScreenshotController
         });
         row.Children.Add(SendButton(() => Act(Send)));
 
-        var panel = new Border
+        return new Border
         {
             Background = Brushes.White,
             CornerRadius = new CornerRadius(10),
@@ -168,7 +168,6 @@ internal sealed class ScreenshotController
             Cursor = Cursors.Arrow,
             Child = row,
         };
-        return panel;
     }
 
     private static Button ToolButton(string glyph, string label, Action onClick)

@@ -129,8 +129,7 @@ internal sealed class PetAttachments
         // Native frames are in physical pixels; layout works in DIPs and the results are scaled
         // back for placement. At scale 1.5, a 300 px wide frame is 200 DIPs.
         var scale = PetNative.Scale(_pet);
-        var now = PetNative.Frame(_pet);
-        var character = now.Scale(1 / scale);
+        var character = PetNative.Frame(_pet).Scale(1 / scale);
         var workArea = PetNative.WorkAreaOf(_pet).Scale(1 / scale);
         var side = PetLayout.BubbleSide(character, workArea);
         // The bubble view is built only once the side is known and is requested again on every

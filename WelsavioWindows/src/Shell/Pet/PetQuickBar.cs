@@ -37,7 +37,7 @@ internal sealed class PetQuickBar : Grid
       Margin = new Thickness(inset.Left, inset.Top, inset.Right, inset.Bottom)
     };
     // Corner radius is half the height, so every shadow layer is a full capsule.
-    foreach (UIElement layer in PetStyle.ShadowLayers(() => new Rectangle { RadiusX = height / 2, RadiusY = height / 2 }))
+    foreach (var layer in PetStyle.ShadowLayers(() => new Rectangle { RadiusX = height / 2, RadiusY = height / 2 }))
       body.Children.Add(layer);
 
     var buttons = new StackPanel
