@@ -155,7 +155,7 @@ internal sealed class ScreenshotController
         {
             Background = Brushes.White,
             CornerRadius = new CornerRadius(10),
-            BorderBrush = OverlayWindow.Rgba(0, 0, 0, 0.08),
+            BorderBrush = OverlayWindow.Hairline,
             BorderThickness = new Thickness(0.5),
             Padding = new Thickness(6),
             Effect = new DropShadowEffect

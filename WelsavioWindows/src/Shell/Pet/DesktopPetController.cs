@@ -394,7 +394,7 @@ internal sealed class DesktopPetController : IDesktopPetSwitch, IDisposable {
             var dy = y - frame.CenterY;
             // The gaze follows the pointer only within 320 units of the pet's centre, scaled to
             // pixels; beyond that a null gaze lets the motion look ahead.
-            if (Math.Sqrt(dx * dx + dy * dy) <= 320 * PetNative.Scale(_window))
+            if (Math.Sqrt(dx * dx + dy * dy) <= PetMetrics.GazeRadius * PetNative.Scale(_window))
                 gaze = PetGaze.Frame(frame.CenterX, frame.CenterY, x, y);
         }
         if (_motion.Look(gaze)) Render();
@@ -413,7 +413,7 @@ internal sealed class DesktopPetController : IDesktopPetSwitch, IDisposable {
         var frame = PetNative.Frame(_window);
         // The 4-unit scaled threshold lets a small wobble still count as a click rather than a
         // drag.
-        _drag = new PetDrag(x, y, frame.X, frame.Y, 4 * PetNative.Scale(_window));
+        _drag = new PetDrag(x, y, frame.X, frame.Y, PetDrag.DefaultThreshold * PetNative.Scale(_window));
         // Tracked so attachments can be shifted by the per-move delta instead of being re-laid out
         // on every move.
         _dragLastOrigin = (frame.X, frame.Y);
@@ -483,7 +483,7 @@ internal sealed class DesktopPetController : IDesktopPetSwitch, IDisposable {
                 PetNative.Primary().WorkArea.Bottom - 1);
         return PetPlacement.Restore(
             saved,
-            112 * scale,
+            PetMetrics.Width * scale,
             PetMetrics.Height * scale,
             PetNative.Screens(),
             PetNative.Primary(),

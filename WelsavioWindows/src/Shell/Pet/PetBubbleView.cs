@@ -37,9 +37,9 @@ internal sealed class PetBubbleView : Grid
   {
     _message = message;
     _side = side;
-    // Matches the 273 passed to Measure and Outline; change all three together or the outline and
-    // the measured height stop fitting the content.
-    Width = 273;
+    // Matches the width passed to Measure and Outline, so the outline and the measured height fit
+    // the content.
+    Width = PetMetrics.BubbleWidth;
 
     // When true, 9 extra points of margin go on the left (column at 27, dismiss at 10); otherwise
     // they go on the right (column at 23, dismiss at 19).
@@ -79,7 +79,7 @@ internal sealed class PetBubbleView : Grid
 
     // Horizontal margins of 18 and 14 plus 9 on one side keep the text inside the body and off the
     // 9-point notch strip.
-    var column = new StackPanel { Margin = new Thickness(18 + (tailOnLeft ? 9 : 0), 14, 14 + (tailOnLeft ? 0 : 9), 14) };
+    var column = new StackPanel { Margin = new Thickness(18 + (tailOnLeft ? PetMetrics.BubbleTailWidth : 0), 14, 14 + (tailOnLeft ? 0 : PetMetrics.BubbleTailWidth), 14) };
     column.Children.Add(text);
     if (message.Action is { } action)
     {
@@ -123,7 +123,7 @@ internal sealed class PetBubbleView : Grid
 
     // Dismiss floats over the top corner of the card, shown while the pointer is over the bubble.
     var dismiss = PetStyle.DismissButton(message.OnDismiss, dismissTooltip);
-    dismiss.Margin = new Thickness(0, 10, 10 + (tailOnLeft ? 0 : 9), 0);
+    dismiss.Margin = new Thickness(0, 10, 10 + (tailOnLeft ? 0 : PetMetrics.BubbleTailWidth), 0);
     Children.Add(dismiss);
 
     // A transparent brush rather than null makes the whole grid hit-testable, so MouseEnter and
@@ -141,7 +141,7 @@ internal sealed class PetBubbleView : Grid
   {
     // Height is unbounded so the content decides it; Ceiling rounds up to whole points, for
     // example 117.3 becomes 118.
-    Measure(new Size(273, double.PositiveInfinity));
+    Measure(new Size(PetMetrics.BubbleWidth, double.PositiveInfinity));
     return Math.Ceiling(DesiredSize.Height);
   }
 
@@ -169,7 +169,7 @@ internal sealed class PetBubbleView : Grid
     // neither there is nothing to draw.
     var height = ActualHeight > 0 ? ActualHeight : DesiredSize.Height;
     if (height <= 0) return;
-    var data = Outline(273, height, _side == PetBubbleSide.Left, _tailY);
+    var data = Outline(PetMetrics.BubbleWidth, height, _side == PetBubbleSide.Left, _tailY);
     _fill.Data = data;
     // All shadow layers share the fill's frozen geometry, so every layer follows the same
     // silhouette.
@@ -180,14 +180,14 @@ internal sealed class PetBubbleView : Grid
   /// <paramref name="tailY"/>.</summary>
   private static Geometry Outline(double width, double height, bool tailOnRight, double tailY)
   {
-    const double inset = 18;
+    const double inset = PetMetrics.BubbleCornerRadius;
     // The body spans 264 points: from 0 to 264 with the tail on the right, or from 9 to 273 with
     // it on the left, leaving a 9-point strip for the notch.
-    var bodyLeft = tailOnRight ? 0.0 : 9;
-    var right = bodyLeft + width - 9;
+    var bodyLeft = tailOnRight ? 0.0 : PetMetrics.BubbleTailWidth;
+    var right = bodyLeft + width - PetMetrics.BubbleTailWidth;
     var notch = PetMetrics.ClampTail(tailY, height);
     // Half the notch's base height: the notch is 16 points tall, centred on the clamped tip.
-    const double half = 8;
+    const double half = PetMetrics.BubbleTailHalfHeight;
     var corner = new Size(inset, inset);
 
     var geometry = new StreamGeometry();

@@ -21,7 +21,7 @@ internal sealed class PetChatCardsView : StackPanel
         var shadow = PetMetrics.ShadowInsets;
         // The margin reserves room for the shadow layers around the cards.
         Margin = new System.Windows.Thickness(shadow.Left, shadow.Top, shadow.Right, shadow.Bottom);
-        Width = 320;
+        Width = PetMetrics.CardWidth;
         for (var i = 0; i < cards.Count; i++)
         {
             var card = Card(cards[i], onOpen, onDismiss);
@@ -29,7 +29,7 @@ internal sealed class PetChatCardsView : StackPanel
             {
                 // An 8 DIP gap goes between cards. The first card has none, so the stack starts
                 // right at the margin.
-                card.Margin = new System.Windows.Thickness(0, 8, 0, 0);
+                card.Margin = new System.Windows.Thickness(0, PetMetrics.CardSpacing, 0, 0);
             }
 
             Children.Add(card);
@@ -43,7 +43,7 @@ internal sealed class PetChatCardsView : StackPanel
         // The margin counts toward DesiredSize, so the stack is measured at the card width plus
         // the side insets. With insets of 10 and 14 and a desired height of 150.4, the result is
         // Ceiling(126.4) = 127.
-        Measure(new System.Windows.Size(320 + shadow.Left + shadow.Right,
+        Measure(new System.Windows.Size(PetMetrics.CardWidth + shadow.Left + shadow.Right,
             double.PositiveInfinity));
         // The shadow buffers are the window's own, not real layout height.
         return System.Math.Ceiling(DesiredSize.Height - shadow.Top - shadow.Bottom);
@@ -60,12 +60,12 @@ internal sealed class PetChatCardsView : StackPanel
         var root = new Grid
         {
             // Card width, not window.
-            Width = 320,
+            Width = PetMetrics.CardWidth,
             Background = System.Windows.Media.Brushes.Transparent,
             Cursor = System.Windows.Input.Cursors.Hand,
         };
 
-        const double radius = 24;
+        const double radius = PetMetrics.CardCornerRadius;
         foreach (var layer in PetStyle.ShadowLayers(() => new System.Windows.Shapes.Rectangle { RadiusX = radius, RadiusY = radius }))
         {
             root.Children.Add(layer);

@@ -43,11 +43,11 @@ internal sealed class PetQuickBar : Grid
     var buttons = new StackPanel
     {
       Orientation = Orientation.Horizontal,
-      Margin = new Thickness(3, 0, 3, 0),
+      Margin = new Thickness(PetMetrics.QuickBarInset, 0, PetMetrics.QuickBarInset, 0),
       VerticalAlignment = VerticalAlignment.Center
     };
-    buttons.Children.Add(Button(Glyph("\uE70F", 15), 36, Strings.PetNewChat, onCompose));
-    buttons.Children.Add(Button(Glyph("\uE720", 15), 36, Strings.PetDictate, onVoice));
+    buttons.Children.Add(Button(Glyph("\uE70F", 15), PetMetrics.IconButtonWidth, Strings.PetNewChat, onCompose));
+    buttons.Children.Add(Button(Glyph("\uE720", 15), PetMetrics.IconButtonWidth, Strings.PetDictate, onVoice));
     // Each optional group gets its own divider in front of it, so no divider appears without a
     // button after it.
     if (showsRecord)
@@ -78,7 +78,7 @@ internal sealed class PetQuickBar : Grid
       });
       // Wider than the 36-point glyph buttons to fit the dot and short label; QuickBarSize
       // presumably budgets for this width.
-      buttons.Children.Add(Button(inner, 76, Strings.PetRecordMeeting, onRecord));
+      buttons.Children.Add(Button(inner, PetMetrics.RecordButtonWidth, Strings.PetRecordMeeting, onRecord));
     }
     // A null cardsShown drops the toggle entirely; otherwise the glyph and tooltip reflect the
     // current state.
@@ -87,7 +87,7 @@ internal sealed class PetQuickBar : Grid
       buttons.Children.Add(Divider());
       buttons.Children.Add(Button(
         Glyph(shown ? "\uE70D" : "\uE70E", 12),
-        36,
+        PetMetrics.IconButtonWidth,
         shown ? Strings.PetCollapse : Strings.PetExpand,
         onToggleCards));
     }
@@ -112,7 +112,7 @@ internal sealed class PetQuickBar : Grid
       Width = 1,
       Height = 18,
       Background = OverlayWindow.Rgba(0, 0, 0, 0.09),
-      Margin = new Thickness(5, 0, 5, 0),
+      Margin = new Thickness(PetMetrics.DividerGap, 0, PetMetrics.DividerGap, 0),
       VerticalAlignment = VerticalAlignment.Center
     };
 
@@ -126,7 +126,7 @@ internal sealed class PetQuickBar : Grid
     var button = new Border
     {
       Width = width,
-      Height = 30,
+      Height = PetMetrics.ButtonHeight,
       CornerRadius = new CornerRadius(15),
       Background = idle,
       Cursor = Cursors.Hand,

@@ -5,6 +5,7 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
+using Welsavio.Core.Pet;
 
 namespace Welsavio.Windows.Shell.Pet;
 
@@ -38,8 +39,8 @@ sealed class PetQuickChatWindow : Window
     ShowInTaskbar = false;
     Topmost = true;
     // Initial size, before the web page is laid out.
-    Width = 380;
-    Height = 420;
+    Width = PetMetrics.ComposerWidth;
+    Height = PetMetrics.ComposerHeight;
 
     // Clicking away deactivates the window; deferring one dispatcher tick lets the activation
     // settle before deciding. Only another application counts as "away".

@@ -35,8 +35,8 @@ internal sealed class PetRecordingBar : Border
   {
     _status = status;
     _text = text;
-    Width = 176;
-    Height = 36;
+    Width = PetMetrics.RecordingBarWidth;
+    Height = PetMetrics.RecordingBarHeight;
     CornerRadius = new CornerRadius(18);
     Background = OverlayWindow.Rgba(247, 249, 250, 1);
     BorderBrush = OverlayWindow.Hairline;

@@ -54,14 +54,14 @@ sealed class PetSprites
   public ImageSource? Cell(PetFrame frame)
   {
     // Eight columns per row; out-of-range frames return null rather than throwing in the crop.
-    if (frame.Row >= Rows || frame.Column >= 8) return null;
+    if (frame.Row >= Rows || frame.Column >= PetSheet.Columns) return null;
     // Row-major key, e.g. row 2, column 3 gives 19, unique while columns stay below 8.
-    var key = frame.Row * 8 + frame.Column;
+    var key = frame.Row * PetSheet.Columns + frame.Column;
     if (_cells.TryGetValue(key, out var cached)) return cached;
     // Cells are 192 by 208 pixels; row 2, column 3 starts at (576, 416).
     var cell = new CroppedBitmap(_sheet, new Int32Rect(
-      frame.Column * 192, frame.Row * 208,
-      192, 208));
+      frame.Column * PetSheet.CellWidth, frame.Row * PetSheet.CellHeight,
+      PetSheet.CellWidth, PetSheet.CellHeight));
     // Frozen so the cached cell can be shared and reused without copying.
     cell.Freeze();
     _cells[key] = cell;

@@ -78,7 +78,7 @@ internal sealed class PetWindow : OverlayWindow
 
     public PetWindow()
     {
-        Width = 112;
+        Width = PetMetrics.Width;
         Height = PetMetrics.Height;
 
         _sprite = new System.Windows.Controls.Image { Stretch = System.Windows.Media.Stretch.Uniform };
